@@ -1,0 +1,82 @@
+namespace InstanceController.StateMachineDAL
+{
+    #region using
+    using System.Data.Services.Client;
+    #endregion
+
+    public static class StateBatchOperation
+    {
+        private const int MaxEntityCount = 101;
+
+        public static int AddBatchInsertEntityItem(object newItem, StateDataServiceContext ctx)
+        {
+            // Refuse to make a duplicate attempt in a batch
+            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(newItem))) return -1;
+
+            // Only support a certain number of batches - so make sure there is room
+            var count = ctx.Entities.Count;
+            if (count < MaxEntityCount)
+            {
+                ctx.AddObject(AzureTableInitialization.StateTableName, newItem);
+                count++;
+            }
+
+            return count;
+        }
+
+        public static int AddBatchUpdateEntityItem(object itemToUpdate, StateDataServiceContext ctx)
+        {
+            // Refuse to make a duplicate attempt in a batch
+            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(itemToUpdate))) return -1;
+
+            // Only support a certain number of batches - so make sure there is room
+            var count = ctx.Entities.Count;
+            if (count < MaxEntityCount)
+            {
+                ctx.UpdateObject(itemToUpdate);
+                count++;
+            }
+
+            return count;
+        }
+
+        public static int AddBatchDeleteEntityItem(object itemToDelete, StateDataServiceContext ctx)
+        {
+            // Refuse to make a duplicate attempt in a batch
+            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(itemToDelete))) return -1;
+
+            // Only support a certain number of batches - so make sure there is room
+            var count = ctx.Entities.Count;
+
+            if (count < MaxEntityCount)
+            {
+                // Perform the delete operation
+                ctx.DeleteObject(itemToDelete);
+                count++;
+            }
+
+            return count;
+        }
+
+
+        public static bool SaveBatch(StateDataServiceContext ctx)
+        {
+            var results = true;
+
+            // Check whether we have any entities to save
+            if (ctx.Entities.Count == 0) return false;
+
+            // Save our entities
+            var response = ctx.SaveChanges(SaveChangesOptions.Batch);
+
+            // Check the outcome is what is expected
+            if (response.BatchStatusCode != 202)
+            {
+                results = false;
+            }
+
+            return results;
+        }
+
+    }
+}
