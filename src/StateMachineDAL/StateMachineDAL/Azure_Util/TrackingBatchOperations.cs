@@ -33,6 +33,7 @@ namespace InstanceController.StateMachineDAL
             var count = ctx.Entities.Count;
             if (count < MaxEntityCount)
             {
+                ctx.AttachTo(AzureTableInitialization.StateTableName, itemToUpdate);
                 ctx.UpdateObject(itemToUpdate);
                 count++;
             }
@@ -51,6 +52,7 @@ namespace InstanceController.StateMachineDAL
             if (count < MaxEntityCount)
             {
                 // Perform the delete operation
+                ctx.AttachTo(AzureTableInitialization.StateTableName, itemToDelete, "*");
                 ctx.DeleteObject(itemToDelete);
                 count++;
             }
@@ -68,6 +70,7 @@ namespace InstanceController.StateMachineDAL
 
             // Save our entities
             var response = ctx.SaveChanges(SaveChangesOptions.Batch);
+            foreach (var entity in ctx.Entities) ctx.Detach(entity.Entity);
 
             // Check the outcome is what is expected
             if (response.BatchStatusCode != 202)

@@ -235,8 +235,8 @@ namespace InstanceController.StateMachineDAL
 
         public int DeletePartitionGroupUnconditional(StateDataModel itemToDelete)
         {
-            var countDeleted = -1;
-            if (itemToDelete == null) return countDeleted;
+            var countDeleted = 0;
+            if (itemToDelete == null) return -1;
 
             _projectDataServiceContext.MergeOption = MergeOption.OverwriteChanges;
 
