@@ -53,7 +53,7 @@ namespace TableServiceStandIn
         {
             var request = context.Request;
             var body = new StreamReader(request.InputStream).ReadToEnd();
-            var path = Uri.UnescapeDataString(request.Url.AbsolutePath).Substring(new Uri(_prefix).AbsolutePath.Length);
+            var path = PathOf(request.Url);
 
             string contentType;
             string text;
@@ -82,6 +82,12 @@ namespace TableServiceStandIn
             context.Response.Close();
         }
 
+        // The request's path after the served prefix, such as "StateMachine(PartitionKey='p',RowKey='r')".
+        private string PathOf(Uri url)
+        {
+            return Uri.UnescapeDataString(url.AbsolutePath).Substring(new Uri(_prefix).AbsolutePath.Length);
+        }
+
         // One changeset, all or nothing: on the first failure the tables are put back and only that error is answered.
         private string Batch(string body, string batch)
         {
@@ -99,7 +105,7 @@ namespace TableServiceStandIn
                 string ifMatch, contentId;
                 headers.TryGetValue("If-Match", out ifMatch);
                 headers.TryGetValue("Content-ID", out contentId);
-                var path = Uri.UnescapeDataString(new Uri(requestLine[1]).AbsolutePath).Substring(new Uri(_prefix).AbsolutePath.Length);
+                var path = PathOf(new Uri(requestLine[1]));
                 var reply = Handle(requestLine[0], path, null, ifMatch, sections.Length > 2 ? sections[2] : "");
 
                 var answer = "Content-Type: application/http\r\nContent-Transfer-Encoding: binary\r\n\r\nHTTP/1.1 " + reply.Status + " "
@@ -134,7 +140,7 @@ namespace TableServiceStandIn
             if (set == "Tables") return HandleTables(method, keys, properties);
 
             Dictionary<Tuple<string, string>, Entity> table;
-            if (!_tables.TryGetValue(set, out table)) return Error(404, "TableNotFound", "The table specified does not exist.");
+            if (!_tables.TryGetValue(set, out table)) return Error(404, "TableNotFound");
 
             var key = keys.Length == 2 ? Tuple.Create(keys[0], keys[1])
                 : properties == null ? null : Tuple.Create((string)properties.Element(D + "PartitionKey"), (string)properties.Element(D + "RowKey"));
@@ -146,7 +152,7 @@ namespace TableServiceStandIn
                 case "GET":
                     if (key != null)
                     {
-                        return old == null ? Error(404, "ResourceNotFound", "The specified resource does not exist.") : EntryReply(200, set, key, old);
+                        return old == null ? Error(404, "ResourceNotFound") : EntryReply(200, set, key, old);
                     }
 
                     var conditions = Regex.Matches(filter ?? "", @"(\w+) eq '((?:[^']|'')*)'").Cast<Match>().ToList();
@@ -155,13 +161,13 @@ namespace TableServiceStandIn
                     return FeedReply(set, found.Select(e => Entry(set, e.Key, e.Value)));
 
                 case "POST":
-                    if (old != null) return Error(409, "EntityAlreadyExists", "The specified entity already exists.");
+                    if (old != null) return Error(409, "EntityAlreadyExists");
                     return EntryReply(201, set, key, table[key] = Write(properties));
 
                 case "MERGE":
                 case "PUT":
-                    if (old == null && ifMatch != null) return Error(404, "ResourceNotFound", "The specified resource does not exist.");
-                    if (old != null && ifMatch != null && ifMatch != "*" && ifMatch != old.ETag) return Error(412, "UpdateConditionNotSatisfied", "The update condition specified in the request was not satisfied.");
+                    if (old == null && ifMatch != null) return Error(404, "ResourceNotFound");
+                    if (old != null && ifMatch != null && ifMatch != "*" && ifMatch != old.ETag) return Error(412, "UpdateConditionNotSatisfied");
                     if (method == "MERGE" && old != null)
                     {
                         properties = new XElement(M + "properties", old.Properties.Elements().Where(p => properties.Element(p.Name) == null), properties.Elements());
@@ -170,13 +176,13 @@ namespace TableServiceStandIn
                     return new Reply(204, (table[key] = Write(properties)).ETag);
 
                 case "DELETE":
-                    if (old == null) return Error(404, "ResourceNotFound", "The specified resource does not exist.");
-                    if (ifMatch != "*" && ifMatch != old.ETag) return Error(412, "UpdateConditionNotSatisfied", "The update condition specified in the request was not satisfied.");
+                    if (old == null) return Error(404, "ResourceNotFound");
+                    if (ifMatch != "*" && ifMatch != old.ETag) return Error(412, "UpdateConditionNotSatisfied");
                     table.Remove(key);
                     return new Reply(204, null);
             }
 
-            return Error(405, "MethodNotAllowed", "The requested method is not allowed.");
+            return Error(405, "MethodNotAllowed");
         }
 
         private Reply HandleTables(string method, string[] keys, XElement properties)
@@ -188,16 +194,16 @@ namespace TableServiceStandIn
                     return FeedReply("Tables", _tables.Keys.OrderBy(n => n, StringComparer.Ordinal).Select(n => Entry("Tables", null, TableEntity(n))));
 
                 case "POST":
-                    if (_tables.ContainsKey(name)) return Error(409, "TableAlreadyExists", "The table specified already exists.");
+                    if (_tables.ContainsKey(name)) return Error(409, "TableAlreadyExists");
                     _tables[name] = new Dictionary<Tuple<string, string>, Entity>();
                     return EntryReply(201, "Tables", null, TableEntity(name));
 
                 case "DELETE":
-                    if (!_tables.Remove(name)) return Error(404, "ResourceNotFound", "The specified resource does not exist.");
+                    if (!_tables.Remove(name)) return Error(404, "ResourceNotFound");
                     return new Reply(204, null);
             }
 
-            return Error(405, "MethodNotAllowed", "The requested method is not allowed.");
+            return Error(405, "MethodNotAllowed");
         }
 
         // Stores the properties with a new Timestamp and ETag, as the service does on each write.
@@ -226,10 +232,7 @@ namespace TableServiceStandIn
         {
             return new XElement(Atom + "entry", entity.ETag == null ? null : new XAttribute(M + "etag", entity.ETag),
                 new XElement(Atom + "id", _prefix + set + KeyText(key, entity)),
-                new XElement(Atom + "title"),
-                new XElement(Atom + "updated", XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)),
-                new XElement(Atom + "author", new XElement(Atom + "name")),
-                new XElement(Atom + "link", new XAttribute("rel", "edit"), new XAttribute("title", set), new XAttribute("href", set + KeyText(key, entity))),
+                new XElement(Atom + "link", new XAttribute("rel", "edit"), new XAttribute("href", set + KeyText(key, entity))),
                 new XElement(Atom + "content", new XAttribute("type", "application/xml"), entity.Properties));
         }
 
@@ -242,18 +245,12 @@ namespace TableServiceStandIn
 
         private Reply FeedReply(string set, IEnumerable<XElement> entries)
         {
-            var feed = new XElement(Atom + "feed", new XAttribute(XNamespace.Xml + "base", _prefix),
-                new XElement(Atom + "title", set),
-                new XElement(Atom + "id", _prefix + set),
-                new XElement(Atom + "updated", XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)),
-                new XElement(Atom + "link", new XAttribute("rel", "self"), new XAttribute("title", set), new XAttribute("href", set)),
-                entries);
-            return new Reply(200, null) { ContentType = "application/atom+xml;type=feed", Text = Document(feed) };
+            return new Reply(200, null) { ContentType = "application/atom+xml;type=feed", Text = Document(new XElement(Atom + "feed", entries)) };
         }
 
-        private static Reply Error(int status, string code, string message)
+        private static Reply Error(int status, string code)
         {
-            var error = new XElement(M + "error", new XElement(M + "code", code), new XElement(M + "message", message));
+            var error = new XElement(M + "error", new XElement(M + "code", code), new XElement(M + "message", code));
             return new Reply(status, null) { ContentType = "application/xml", Text = Document(error) };
         }
 
