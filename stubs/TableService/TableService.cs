@@ -230,9 +230,10 @@ namespace TableServiceStandIn
 
         private XElement Entry(string set, Tuple<string, string> key, Entity entity)
         {
+            var link = set + KeyText(key, entity);
             return new XElement(Atom + "entry", entity.ETag == null ? null : new XAttribute(M + "etag", entity.ETag),
-                new XElement(Atom + "id", _prefix + set + KeyText(key, entity)),
-                new XElement(Atom + "link", new XAttribute("rel", "edit"), new XAttribute("href", set + KeyText(key, entity))),
+                new XElement(Atom + "id", _prefix + link),
+                new XElement(Atom + "link", new XAttribute("rel", "edit"), new XAttribute("href", link)),
                 new XElement(Atom + "content", new XAttribute("type", "application/xml"), entity.Properties));
         }
 
