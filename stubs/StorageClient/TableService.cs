@@ -83,14 +83,14 @@ namespace Microsoft.WindowsAzure.StorageClient
 
         public bool CreateTableIfNotExist(string tableName)
         {
-            var context = new TableServiceContext(_baseAddress.ToString(), _credentials);
+            var context = NewContext();
             context.AddObject(TablesSetName, new TableServiceTable { TableName = tableName });
             return SaveUnless(context, 409);
         }
 
         public bool DeleteTableIfExist(string tableName)
         {
-            var context = new TableServiceContext(_baseAddress.ToString(), _credentials);
+            var context = NewContext();
             var table = new TableServiceTable { TableName = tableName };
             context.AttachTo(TablesSetName, table, "*");
             context.DeleteObject(table);
@@ -99,8 +99,13 @@ namespace Microsoft.WindowsAzure.StorageClient
 
         public IEnumerable<string> ListTables()
         {
-            var context = new TableServiceContext(_baseAddress.ToString(), _credentials);
+            var context = NewContext();
             return context.CreateQuery<TableServiceTable>(TablesSetName).Execute().Select(t => t.TableName);
+        }
+
+        private TableServiceContext NewContext()
+        {
+            return new TableServiceContext(_baseAddress.ToString(), _credentials);
         }
 
         // Saves the change; false when the service answers the expected status.

@@ -158,7 +158,7 @@ namespace TableServiceStandIn
                     var conditions = Regex.Matches(filter ?? "", @"(\w+) eq '((?:[^']|'')*)'").Cast<Match>().ToList();
                     var found = table.Where(e => conditions.All(c => (string)e.Value.Properties.Element(D + c.Groups[1].Value) == c.Groups[2].Value.Replace("''", "'")))
                         .OrderBy(e => e.Key.Item1, StringComparer.Ordinal).ThenBy(e => e.Key.Item2, StringComparer.Ordinal);
-                    return FeedReply(set, found.Select(e => Entry(set, e.Key, e.Value)));
+                    return FeedReply(found.Select(e => Entry(set, e.Key, e.Value)));
 
                 case "POST":
                     if (old != null) return Error(409, "EntityAlreadyExists");
@@ -191,7 +191,7 @@ namespace TableServiceStandIn
             switch (method)
             {
                 case "GET":
-                    return FeedReply("Tables", _tables.Keys.OrderBy(n => n, StringComparer.Ordinal).Select(n => Entry("Tables", null, TableEntity(n))));
+                    return FeedReply(_tables.Keys.OrderBy(n => n, StringComparer.Ordinal).Select(n => Entry("Tables", null, TableEntity(n))));
 
                 case "POST":
                     if (_tables.ContainsKey(name)) return Error(409, "TableAlreadyExists");
@@ -224,8 +224,13 @@ namespace TableServiceStandIn
 
         private string KeyText(Tuple<string, string> key, Entity entity)
         {
-            return key == null ? "('" + Uri.EscapeDataString(((string)entity.Properties.Element(D + "TableName")).Replace("'", "''")) + "')"
-                : "(PartitionKey='" + Uri.EscapeDataString(key.Item1.Replace("'", "''")) + "',RowKey='" + Uri.EscapeDataString(key.Item2.Replace("'", "''")) + "')";
+            return key == null ? "(" + Literal((string)entity.Properties.Element(D + "TableName")) + ")"
+                : "(PartitionKey=" + Literal(key.Item1) + ",RowKey=" + Literal(key.Item2) + ")";
+        }
+
+        private static string Literal(string value)
+        {
+            return "'" + Uri.EscapeDataString(value.Replace("'", "''")) + "'";
         }
 
         private XElement Entry(string set, Tuple<string, string> key, Entity entity)
@@ -244,7 +249,7 @@ namespace TableServiceStandIn
                 { ContentType = "application/atom+xml;type=entry", Text = Document(entry), Location = status == 201 ? (string)entry.Element(Atom + "id") : null };
         }
 
-        private Reply FeedReply(string set, IEnumerable<XElement> entries)
+        private Reply FeedReply(IEnumerable<XElement> entries)
         {
             return new Reply(200, null) { ContentType = "application/atom+xml;type=feed", Text = Document(new XElement(Atom + "feed", entries)) };
         }
