@@ -19,7 +19,7 @@ public class StateMachineDALTests
 
     private static readonly string Endpoint;
 
-    // Does what the Azure role does: starts nothing but publishes the setting and initializes the table.
+    // Starts the table service stand-in, then does what the Azure role does: publishes the setting and initializes the table.
     static StateMachineDALTests()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
