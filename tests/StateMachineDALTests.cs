@@ -117,6 +117,10 @@ public class StateMachineDALTests
 
         Assert.False(StateDataMethods.SaveState(null));
         Assert.Null(StateDataMethods.ReadRow(first.PartitionKey, ""));
+        Assert.Null(StateDataMethods.ReadRow(first.PartitionKey, "missing"));
+        Assert.ThrowsAny<Exception>(() => StateDataMethods.SaveState(first));
+        Assert.True(StateDataMethods.SaveState(NewEntry(subscription, "ScaleUp")));
+        Assert.Single(StateDataMethods.ReadRows(subscription, "ScaleUp"));
     }
 
     [Fact]
@@ -160,6 +164,7 @@ public class StateMachineDALTests
 
         Assert.True(StateDataMethods.DeleteState(entries[2], true, true));
         Assert.Empty(StateDataMethods.ReadRows(subscription, "ScaleOut"));
+        Assert.False(StateDataMethods.DeleteState(entries[2], true, true));
     }
 
     [Fact]
@@ -195,6 +200,11 @@ public class StateMachineDALTests
         Assert.Equal(new[] { "Succeeded" }, StateDataMethods.ReadRows(subscription, "ScaleOut").Select(e => e.ActionResult));
 
         Assert.False(source.CommitBatch());
+        Assert.Equal(100, Enumerable.Range(0, 101).Select(i => source.AddInsertToBatch(NewEntry(subscription, "ScaleIn"))).ToList().Last());
+        Assert.True(source.CommitBatch());
+        Assert.Equal(1, source.AddInsertToBatch(kept));
+        Assert.ThrowsAny<Exception>(() => source.CommitBatch());
+        Assert.Equal(1, source.AddInsertToBatch(NewEntry(subscription, "ScaleUp")));
     }
 
     [Fact]

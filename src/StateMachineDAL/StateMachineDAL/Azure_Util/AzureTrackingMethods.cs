@@ -51,7 +51,7 @@ namespace InstanceController.StateMachineDAL
             }
             else return unConditional ? StateDataSource.DeleteUnconditional(theDataModel) : StateDataSource.Delete(theDataModel);
 
-            return true;
+            return results;
         }
 
         public static StateDataModel ReadRow(string partitionKey, string rowKey)

@@ -6,7 +6,7 @@ namespace InstanceController.StateMachineDAL
 
     public static class StateBatchOperation
     {
-        private const int MaxEntityCount = 101;
+        private const int MaxEntityCount = 100;
 
         public static int AddBatchInsertEntityItem(object newItem, StateDataServiceContext ctx)
         {
@@ -69,8 +69,15 @@ namespace InstanceController.StateMachineDAL
             if (ctx.Entities.Count == 0) return false;
 
             // Save our entities
-            var response = ctx.SaveChanges(SaveChangesOptions.Batch);
-            foreach (var entity in ctx.Entities) ctx.Detach(entity.Entity);
+            DataServiceResponse response;
+            try
+            {
+                response = ctx.SaveChanges(SaveChangesOptions.Batch);
+            }
+            finally
+            {
+                foreach (var entity in ctx.Entities) ctx.Detach(entity.Entity);
+            }
 
             // Check the outcome is what is expected
             if (response.BatchStatusCode != 202)

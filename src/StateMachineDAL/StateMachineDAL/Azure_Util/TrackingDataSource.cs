@@ -63,9 +63,14 @@ namespace InstanceController.StateMachineDAL
             if (newItem == null) return false;
 
             _projectDataServiceContext.AddObject(AzureTableInitialization.StateTableName, newItem);
-            _projectDataServiceContext.SaveChanges();
-
-            _projectDataServiceContext.Detach(newItem);
+            try
+            {
+                _projectDataServiceContext.SaveChanges();
+            }
+            finally
+            {
+                _projectDataServiceContext.Detach(newItem);
+            }
 
             return true;
         }
@@ -136,9 +141,7 @@ namespace InstanceController.StateMachineDAL
             }
             catch (Exception)
             {
-                read = (
-                        from c in _projectDataServiceContext.StateTable
-                        select c).FirstOrDefault();
+                read = null;
             }
 
             return read;
