@@ -4,18 +4,13 @@ using System.Linq;
 
 namespace InstanceController.StateMachineDAL
 {
-    #region using
-    #endregion
-
     public static class StateDataMethods
     {
         private static readonly StateDataSource StateDataSource = new StateDataSource(true);
 
         public static bool SaveState(StateDataModel theDataModel)
         {
-            var results = StateDataSource.Create(theDataModel);
-
-            return results;
+            return StateDataSource.Create(theDataModel);
         }
 
         public static bool UpdateState(StateDataModel theDataModel, bool overWrite)
@@ -43,37 +38,31 @@ namespace InstanceController.StateMachineDAL
 
         public static bool DeleteState(StateDataModel theDataModel, bool unConditional, bool asPartitionGroup)
         {
-            var results = false;
-
             if (asPartitionGroup)
             {
                 if (StateDataSource.DeletePartitionGroupUnconditional(theDataModel) > 0) return true;
             }
             else return unConditional ? StateDataSource.DeleteUnconditional(theDataModel) : StateDataSource.Delete(theDataModel);
 
-            return results;
+            return false;
         }
 
         public static StateDataModel ReadRow(string partitionKey, string rowKey)
         {
-            var results = StateDataSource.Read(partitionKey, rowKey);
-            return results;
+            return StateDataSource.Read(partitionKey, rowKey);
         }
 
         public static List<StateDataModel> ReadRows(string subscriptionID, string actionName)
         {
-            var results = StateDataSource.Read(subscriptionID + "__" + actionName).ToList();
-            return results;
+            return StateDataSource.Read(subscriptionID + "__" + actionName).ToList();
         }
 
         public static string GetLastActionTimeTick(string subscriptionID, string actionName)
         {
-            StateDataModel theDateModelEntry;
             try
             {
-                theDateModelEntry = StateDataSource.Read(subscriptionID + "__" + actionName).ToList().OrderByDescending(e => e.RowKey).FirstOrDefault();
-                var results = theDateModelEntry.RowKey.Substring(0, 18); // remove guid 
-                return results;
+                var theDataModelEntry = StateDataSource.Read(subscriptionID + "__" + actionName).OrderByDescending(e => e.RowKey).FirstOrDefault();
+                return theDataModelEntry.RowKey.Substring(0, 18); // remove guid
             }
             catch (Exception)
             {
