@@ -1,5 +1,3 @@
-using System;
-
 namespace InstanceController.StateMachineDAL
 {
     #region using
@@ -132,9 +130,7 @@ namespace InstanceController.StateMachineDAL
 
             var tableClient = account.CreateCloudTableClient();
 
-            var result = tableClient.DeleteTableIfExist(azureTableName);
-
-            return result;
+            return tableClient.DeleteTableIfExist(azureTableName);
         }
 
         public static List<string> GetListOfAzureTables()

@@ -38,9 +38,9 @@ namespace InstanceController.StateMachineDAL
             tableClient.CreateTableIfNotExist(AzureTableInitialization.StateTableName);
         }
 
-        public int AddInsertToBatch(object newItems)
+        public int AddInsertToBatch(object newItem)
         {
-            return StateBatchOperation.AddBatchInsertEntityItem(newItems, _projectDataServiceContext);
+            return StateBatchOperation.AddBatchInsertEntityItem(newItem, _projectDataServiceContext);
         }
 
         public int AddUpdateToBatch(object itemToUpdate)
@@ -93,9 +93,7 @@ namespace InstanceController.StateMachineDAL
                 return null;
             }
 
-            var returnResult = read.Execute();
-
-            return returnResult;
+            return read.Execute();
         }
 
         public IEnumerable<StateDataModel> Read(string partitionKey)
@@ -119,9 +117,7 @@ namespace InstanceController.StateMachineDAL
                 return null;
             }
 
-            var returnResult = read.Execute();
-
-            return returnResult;
+            return read.Execute();
         }
 
         public StateDataModel Read(string partitionKey, string rowKey)
@@ -253,7 +249,7 @@ namespace InstanceController.StateMachineDAL
 
                 var query = items.AsTableServiceQuery();
 
-                var results = query.Execute().ToList().Take(100).ToList();
+                var results = query.Execute().Take(100).ToList();
 
                 if (results.Count() == 0)
                 {
@@ -264,8 +260,6 @@ namespace InstanceController.StateMachineDAL
                 { 
                     _projectDataServiceContext.DeleteObject(item);
                 }
-
-                var count = _projectDataServiceContext.Entities.Count;
 
                 _projectDataServiceContext.SaveChanges(SaveChangesOptions.Batch);
 
