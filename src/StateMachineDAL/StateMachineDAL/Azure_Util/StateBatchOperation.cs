@@ -6,7 +6,7 @@ namespace InstanceController.StateMachineDAL
 
     public static class StateBatchOperation
     {
-        private const int MaxEntityCount = 100;
+        internal const int MaxEntityCount = 100;
 
         public static int AddBatchInsertEntityItem(object newItem, StateDataServiceContext ctx)
         {

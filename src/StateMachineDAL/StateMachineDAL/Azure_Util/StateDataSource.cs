@@ -249,7 +249,7 @@ namespace InstanceController.StateMachineDAL
 
                 var query = items.AsTableServiceQuery();
 
-                var results = query.Execute().Take(100).ToList();
+                var results = query.Execute().Take(StateBatchOperation.MaxEntityCount).ToList();
 
                 if (results.Count() == 0)
                 {
@@ -265,7 +265,7 @@ namespace InstanceController.StateMachineDAL
 
                 countDeleted = countDeleted + results.Count();
 
-                if (results.Count() < 100) break;
+                if (results.Count() < StateBatchOperation.MaxEntityCount) break;
 
             }
 
